@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using SteamworksSharp.Steamworks;
 
 namespace Telterex.ModBuddy.SteamWorkshop.UI
 {
@@ -52,15 +51,15 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 			// visibility back. Any other value leaves nothing selected and Visibility unchanged.
 			switch (modInfo.Visibility)
 			{
-				case Valve.RemoteStoragePublishedFileVisibility.VISIBLE_TO_ANYONE:
+				case Valve.RemoteStoragePublishedFileVisibility.Public:
 					comboBox1.SelectedIndex = 0;
 					break;
 
-				case Valve.RemoteStoragePublishedFileVisibility.VISIBLE_TO_FRIENDS:
+				case Valve.RemoteStoragePublishedFileVisibility.FriendsOnly:
 					comboBox1.SelectedIndex = 1;
 					break;
 
-				case Valve.RemoteStoragePublishedFileVisibility.VISIBLE_TO_PRIVATE:
+				case Valve.RemoteStoragePublishedFileVisibility.Private:
 					comboBox1.SelectedIndex = 2;
 					break;
 			}
@@ -131,15 +130,15 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 			switch (comboBox1.SelectedIndex)
 			{
 				case 0:
-					_ModInfo.Visibility = Valve.RemoteStoragePublishedFileVisibility.VISIBLE_TO_ANYONE;
+					_ModInfo.Visibility = Valve.RemoteStoragePublishedFileVisibility.Public;
 					break;
 
 				case 1:
-					_ModInfo.Visibility = Valve.RemoteStoragePublishedFileVisibility.VISIBLE_TO_FRIENDS;
+					_ModInfo.Visibility = Valve.RemoteStoragePublishedFileVisibility.FriendsOnly;
 					break;
 
 				case 2:
-					_ModInfo.Visibility = Valve.RemoteStoragePublishedFileVisibility.VISIBLE_TO_PRIVATE;
+					_ModInfo.Visibility = Valve.RemoteStoragePublishedFileVisibility.Private;
 					break;
 			}
 		}

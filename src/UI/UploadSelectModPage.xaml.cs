@@ -136,6 +136,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 			if(e.Error != null)
 			{
 				// Validation failed with an error, do not allow moving forward
+				this.isValidMod = false;
 				this.buttonNext.IsEnabled = false;
 				this._ModInfo = null;
 				this.buttonOpenFile.IsEnabled = true;
@@ -143,7 +144,8 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 			}
 
 			// If the mod validation was successful, allow us to move forward
-			this.buttonNext.IsEnabled = (e.Result != null);
+			this.isValidMod = (e.Result != null);
+			this.buttonNext.IsEnabled = this.isValidMod;
 			this._ModInfo = e.Result as ModInfo;
 
 			this.buttonOpenFile.IsEnabled = true;

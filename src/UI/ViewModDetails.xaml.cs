@@ -141,7 +141,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                         case RemoteStoragePublishedFileVisibility.Public:
                             this.comboBox1.SelectedIndex = 0;
                             break;
-                        case RemoteStoragePublishedFileVisibility.Friends:
+                        case RemoteStoragePublishedFileVisibility.FriendsOnly:
                             this.comboBox1.SelectedIndex = 1;
                             break;
                         case RemoteStoragePublishedFileVisibility.Private:
@@ -210,7 +210,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                     visibility = RemoteStoragePublishedFileVisibility.Public;
                     break;
                 case 1:
-                    visibility = RemoteStoragePublishedFileVisibility.Friends;
+                    visibility = RemoteStoragePublishedFileVisibility.FriendsOnly;
                     break;
                 case 2:
                     visibility = RemoteStoragePublishedFileVisibility.Private;

@@ -284,7 +284,7 @@ namespace Valve
                     TimeCreated = now,
                     TimeUpdated = now,
                     Visibility = visibility,
-                    Tags = tags ?? new string[0]
+                    Tags = tags
                 };
                 return new PublishWorkshopFileResponse(Result.OK, publishedFileId);
             }

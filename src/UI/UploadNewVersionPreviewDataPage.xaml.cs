@@ -21,6 +21,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
     {
         string TempPreviewImagePath = String.Empty;
         string newImagePath = String.Empty;
+        bool wentBack = false;
 
         readonly UInt64 _PublishedFileId;
 
@@ -93,12 +94,21 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                                         this.Dispatcher.BeginInvoke( DispatcherPriority.Background,
                                             new SendOrPostCallback( e =>
                                             {
+                                                // Back has abandoned the upload, or the user has
+                                                // picked an image, so the late preview is not shown.
+                                                if ( wentBack || !String.IsNullOrEmpty( newImagePath ) )
+                                                {
+                                                    File.Delete( tempName );
+                                                    ImageLoadingAdorner.IsAdornerVisible = false;
+                                                    return;
+                                                }
+
                                                 TempPreviewImagePath = tempName;
                                                 _ModInfo.PreviewImageUrl = tempName;
 
                                                 var bi3 = new BitmapImage();
                                                 bi3.BeginInit( );
-                                                bi3.UriSource = new Uri( tempName, UriKind.Relative );
+                                                bi3.UriSource = new Uri( tempName, UriKind.Absolute );
                                                 // OnLoad reads the whole file during EndInit and
                                                 // releases it, so the temp file can later be deleted
                                                 // while the image stays shown.
@@ -175,6 +185,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         private void buttonBack_Click( object sender, RoutedEventArgs e )
         {
             // Going back abandons the upload, so the downloaded preview is no longer needed.
+            wentBack = true;
             if ( !String.IsNullOrWhiteSpace( TempPreviewImagePath ) )
             {
                 File.Delete( TempPreviewImagePath );
@@ -224,9 +235,10 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             {
                 // The downloaded temp file is no longer the preview, so Next will delete it.
                 _ModInfo.PreviewImageUrl = dialog.FileName;
+                newImagePath = dialog.FileName;
                 var bi3 = new BitmapImage();
                 bi3.BeginInit();
-                bi3.UriSource = new Uri( dialog.FileName, UriKind.Relative );
+                bi3.UriSource = new Uri( dialog.FileName, UriKind.Absolute );
                 bi3.CacheOption = BitmapCacheOption.OnLoad;
                 bi3.EndInit();
                 image1.Source = bi3;

@@ -23,6 +23,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         private ulong PublishedFileId;
         private string TempPreviewImagePath = String.Empty;
         private string newImagePath = String.Empty;
+        private bool isUnloaded = false;
         #endregion
 
         #region Constructor
@@ -92,9 +93,21 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                                 // shown.
                                 previewImage.CacheOption = BitmapCacheOption.OnLoad;
                                 previewImage.EndInit();
-                                this.image1.Source = previewImage;
+                                // An image the user picked before the download finished stays
+                                // shown.
+                                if (String.IsNullOrWhiteSpace(this.newImagePath))
+                                {
+                                    this.image1.Source = previewImage;
+                                }
 
                                 this.ImageLoadingAdorner.IsAdornerVisible = false;
+
+                                // Page_Unloaded_1 has already run if the user left before the
+                                // download finished, so the temp file is deleted here instead.
+                                if (this.isUnloaded)
+                                {
+                                    File.Delete(tempName);
+                                }
                             }), null);
                             // The adorner is already hidden by the callback above, so the fallback
                             // below is skipped.
@@ -269,6 +282,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         /// </summary>
         private void Page_Unloaded_1(object sender, RoutedEventArgs e)
         {
+            this.isUnloaded = true;
             if (!String.IsNullOrWhiteSpace(this.TempPreviewImagePath))
             {
                 File.Delete(this.TempPreviewImagePath);

@@ -26,6 +26,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         private bool isValidMod = false;
         private ulong _PublishedFileId;
         private ModInfo _ModInfo;
+        private BackgroundWorker latestWorker;
         private Dictionary<string, ProgressBar> ProgressControls = new Dictionary<string,ProgressBar>();
 
         public UploadNewVersionSelectModPage(ulong publishedFileId)
@@ -52,7 +53,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         }
 
         /// <summary>
-        /// Passes the ModInfo from the most recent completed validation run, which
+        /// Passes the ModInfo from the validation run of the path now entered, which
         /// bw_RunWorkerCompleted also uses to decide whether Next is enabled.
         /// </summary>
         private void buttonNext_Click(object sender, RoutedEventArgs e)
@@ -78,12 +79,13 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
         /// <summary>
         /// Every change to the path text starts a fresh validation run. The rows from the previous
-        /// run are cleared first so the grid only shows this run's checks. Browse stays disabled
-        /// until the run completes.
+        /// run are cleared first so the grid only shows this run's checks. Browse and Next stay
+        /// disabled until the run completes.
         /// </summary>
         private void textBoxFilePath_TextChanged(object sender, TextChangedEventArgs e)
         {
             BackgroundWorker bw = new BackgroundWorker();
+            this.latestWorker = bw;
             bw.DoWork += new DoWorkEventHandler(bw_DoWork);
             bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
             bw.ProgressChanged += new ProgressChangedEventHandler(bw_ProgressChanged);
@@ -91,6 +93,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             this.ProgressControls.Clear();
             this.grid1.Children.Clear();
             this.buttonOpenFile.IsEnabled = false;
+            this.buttonNext.IsEnabled = false;
 
             bw.WorkerReportsProgress = true;
             bw.RunWorkerAsync(this.textBoxFilePath.Text);
@@ -104,6 +107,12 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         /// </summary>
         private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
+            // Reports of an earlier run, for a path no longer entered, are dropped.
+            if (sender != this.latestWorker)
+            {
+                return;
+            }
+
             string Key = e.UserState as string;
             ProgressBar progressControl;
             if (!this.ProgressControls.TryGetValue(Key, out progressControl))
@@ -144,6 +153,12 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // Only the latest run, for the path now entered, decides Next.
+            if (sender != this.latestWorker)
+            {
+                return;
+            }
+
             // e.Error is tested first because reading e.Result after DoWork threw raises an
             // exception. Both a thrown check and an early return (null Result) leave Next
             // disabled.
@@ -221,11 +236,17 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             extractor.ExtractArchive(tempFolder);
             bw.ReportProgress(100, "Extract Contents");
 
-            ModInfo validatedInfo = ValidateExtractedContents(bw, extractor, tempFolder, modPath);
-
-            // The temp folder is only needed while the .modinfo is read; the result keeps the
-            // original package path, not the extracted copy.
-            Directory.Delete(tempFolder, true);
+            ModInfo validatedInfo;
+            try
+            {
+                validatedInfo = ValidateExtractedContents(bw, extractor, tempFolder, modPath);
+            }
+            finally
+            {
+                // The temp folder is only needed while the .modinfo is read, so it goes even when
+                // the validation throws; the result keeps the original package path.
+                Directory.Delete(tempFolder, true);
+            }
             e.Result = validatedInfo;
         }
 

@@ -22,6 +22,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 		private bool isValidMod = false;
 		private bool removedLicenceEntry = false;
 		private ModInfo _ModInfo;
+		private BackgroundWorker latestWorker;
 
 		private System.Collections.Generic.Dictionary<string, ProgressBar> ProgressControls = new System.Collections.Generic.Dictionary<string, ProgressBar>();
 
@@ -76,6 +77,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 		private void textBoxFilePath_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
 		{
 			BackgroundWorker bw = new BackgroundWorker();
+			this.latestWorker = bw;
 
 			// Hook up the overridden events
 			bw.DoWork += new DoWorkEventHandler(bw_DoWork);
@@ -87,6 +89,8 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 			this.grid1.Children.Clear();
 
 			this.buttonOpenFile.IsEnabled = false;
+			// Next waits for this run, so the previous path's ModInfo is not sent on.
+			this.buttonNext.IsEnabled = false;
 			bw.WorkerReportsProgress = true;
 			// Every text change starts a fresh worker, so typing a path validates on each
 			// keystroke.
@@ -96,6 +100,12 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
 		private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
+			// Reports of an earlier run, for a path no longer entered, are dropped.
+			if(sender != this.latestWorker)
+			{
+				return;
+			}
+
 			string category = e.UserState as string;
 
 			ProgressBar pb;
@@ -131,6 +141,12 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
 		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			// Only the latest run, for the path now entered, decides Next.
+			if(sender != this.latestWorker)
+			{
+				return;
+			}
+
 			// Exceptions thrown in bw_DoWork arrive here instead of on the UI thread, for example
 			// from an unreadable archive or bad XML.
 			if(e.Error != null)
@@ -239,10 +255,16 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 			// Done!
 			bw.ReportProgress(100, "Extract Contents");
 
-			ModInfo resultModInfo = this.ValidateExtractedContents(bw, extractor, tempFolder, modPath);
-
-			// Cleanup the temp folder
-			Directory.Delete(tempFolder, true);
+			ModInfo resultModInfo;
+			try
+			{
+				resultModInfo = this.ValidateExtractedContents(bw, extractor, tempFolder, modPath);
+			}
+			finally
+			{
+				// Cleanup the temp folder, also when the validation throws
+				Directory.Delete(tempFolder, true);
+			}
 
 			// Done!
 			e.Result = resultModInfo;

@@ -77,14 +77,14 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             BackgroundWorker worker = sender as BackgroundWorker;
             RemoteStorage rs = Steamworks.RemoteStorage;
 
+            // Publish the first file.
+            string mainFileName = System.IO.Path.GetFileName(_ModInfo.Url);
+            // Stays empty when there is no preview, so it is passed empty to publish and
+            // cleanup skips it.
+            string previewImageName = string.Empty;
+
             try
             {
-                // Publish the first file.
-                string mainFileName = System.IO.Path.GetFileName(_ModInfo.Url);
-                // Stays empty when there is no preview, so it is passed empty to publish and
-                // cleanup skips it.
-                string previewImageName = string.Empty;
-
                 byte[] bits = File.ReadAllBytes (_ModInfo.Url);
 
                 // The percentage is unused (-1) because the progress bar is indeterminate; only
@@ -195,6 +195,13 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 worker.ReportProgress(-1, "Failed to published :(");
                 worker.ReportProgress(-1, "An exception occurred while attempting to publish.");
                 worker.ReportProgress(-1, ex.Message);
+
+                // The exception skipped the cleanup above, so the uploaded files are deleted here.
+                rs.FileDelete(mainFileName);
+                if(!string.IsNullOrWhiteSpace(previewImageName))
+                {
+                    rs.FileDelete(previewImageName);
+                }
             }
         }
 

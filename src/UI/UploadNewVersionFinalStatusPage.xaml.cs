@@ -83,15 +83,14 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         {
             BackgroundWorker bw = sender as BackgroundWorker;
             RemoteStorage remote = Steamworks.RemoteStorage;
+            // The cloud file takes only the package's file name, e.g. "C:\Mods\MyMod.civ5mod"
+            // becomes "MyMod.civ5mod".
+            string fileToUpload = Path.GetFileName(_ModInfo.Url);
+            // Stays empty unless an image write was attempted; cleanup uses this to decide
+            // whether to delete an image.
+            string imageToUpload = string.Empty;
             try
             {
-                // The cloud file takes only the package's file name, e.g. "C:\Mods\MyMod.civ5mod"
-                // becomes "MyMod.civ5mod".
-                string fileToUpload = Path.GetFileName(_ModInfo.Url);
-                // Stays empty unless an image write was attempted; cleanup uses this to decide
-                // whether to delete an image.
-                string imageToUpload = string.Empty;
-
                 byte[] data = File.ReadAllBytes(_ModInfo.Url);
                 bw.ReportProgress(-1, string.Format("Attempting to upload {0}...", fileToUpload));
                 if (remote.FileWrite(fileToUpload, data))
@@ -251,6 +250,19 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 bw.ReportProgress(-1, "Failed to published :(");
                 bw.ReportProgress(-1, "An exception occurred while attempting to publish.");
                 bw.ReportProgress(-1, ex.Message);
+
+                // The exception skipped the cleanup above, so the uploaded files and the local copy
+                // are deleted here.
+                remote.FileDelete(fileToUpload);
+                if (!string.IsNullOrWhiteSpace(imageToUpload))
+                {
+                    remote.FileDelete(imageToUpload);
+                }
+
+                if (this._DeletePreviewImage && !string.IsNullOrWhiteSpace(this._ModInfo.PreviewImageUrl))
+                {
+                    File.Delete(this._ModInfo.PreviewImageUrl);
+                }
             }
         }
 

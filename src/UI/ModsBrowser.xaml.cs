@@ -178,7 +178,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             e.Handled = true;
         }
 
-        private void Details_UploadNewVersion(object sender, RequestNavigateEventArgs e)
+        private void UploadNewVersion_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Assume a row is selected
             ModInfoRow selectedRow = this.dataGrid1.SelectedItem as ModInfoRow;

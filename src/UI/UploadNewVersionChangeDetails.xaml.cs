@@ -37,7 +37,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             this.NavigationService.Navigate(nextPage);
         }
 
-        private void textBoxModDescription_TextChanged(object sender, TextChangedEventArgs e)
+        private void textBoxModChanges_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Next starts disabled in the XAML and only this check enables it, so whitespace-only
             // notes can never be sent on; clearing the box disables it again.

@@ -14,7 +14,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Telterex.ModBuddy.SteamWorkshop.UI
 {
     /// <summary>
-    /// Interaction logic for NewPublishedFilePage.xaml
+    /// Interaction logic for UploadNewVersionFinalStatusPage.xaml
     /// </summary>
     public partial class UploadNewVersionFinalStatusPage : Page
     {

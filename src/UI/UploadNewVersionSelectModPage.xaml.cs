@@ -19,7 +19,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Telterex.ModBuddy.SteamWorkshop.UI
 {
     /// <summary>
-    /// Interaction logic for SelectModPage.xaml
+    /// Interaction logic for UploadNewVersionSelectModPage.xaml
     /// </summary>
     public partial class UploadNewVersionSelectModPage : Page
     {
@@ -34,14 +34,14 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             _PublishedFileId = publishedFileId;
             this.InitializeComponent();
 
-            this.Loaded += new RoutedEventHandler(UploadSelectModPage_Loaded);
+            this.Loaded += new RoutedEventHandler(UploadNewVersionSelectModPage_Loaded);
         }
 
         /// <summary>
         /// Next stays disabled until a validation run completes with a ModInfo; isValidMod is only
         /// read here.
         /// </summary>
-        void UploadSelectModPage_Loaded(object sender, RoutedEventArgs e)
+        void UploadNewVersionSelectModPage_Loaded(object sender, RoutedEventArgs e)
         {
             // Can we next yet
             this.buttonNext.IsEnabled = isValidMod;

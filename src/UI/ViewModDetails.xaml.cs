@@ -34,7 +34,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
             // Update stays disabled until the details are shown, so a commit never sends the empty
             // description, tags and visibility of an unloaded page.
-            buttonNext.IsEnabled = false;
+            buttonUpdate.IsEnabled = false;
             this.LoadingAdorner.IsAdornerVisible = true;
 
             // Details are fetched on a worker thread that polls until the request has responded,
@@ -102,7 +102,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
                                 this.ImageLoadingAdorner.IsAdornerVisible = false;
 
-                                // Page_Unloaded_1 has already run if the user left before the
+                                // Page_Unloaded has already run if the user left before the
                                 // download finished, so the temp file is deleted here instead.
                                 if (this.isUnloaded)
                                 {
@@ -163,7 +163,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                     }
 
                     this.LoadingAdorner.IsAdornerVisible = false;
-                    buttonNext.IsEnabled = true;
+                    buttonUpdate.IsEnabled = true;
                 }), null);
             });
         }
@@ -175,7 +175,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             this.NavigationService.GoBack();
         }
 
-        private void buttonNext_Click(object sender, RoutedEventArgs e)
+        private void buttonUpdate_Click(object sender, RoutedEventArgs e)
         {
             string statusResult = string.Empty;
 
@@ -280,7 +280,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         /// <summary>
         /// Only the downloaded temp preview is deleted; a file the user picked is never touched.
         /// </summary>
-        private void Page_Unloaded_1(object sender, RoutedEventArgs e)
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
             this.isUnloaded = true;
             if (!String.IsNullOrWhiteSpace(this.TempPreviewImagePath))

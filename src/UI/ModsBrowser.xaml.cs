@@ -91,10 +91,10 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
             // Reading e.Result when Error is set throws, hence the check. On error the grid keeps
             // its previous items.
-            var modIds = e.Error == null ? e.Result as List<ModInfoRow> : null;
-            if (modIds != null)
+            var rows = e.Error == null ? e.Result as List<ModInfoRow> : null;
+            if (rows != null)
             {
-                this.dataGrid1.ItemsSource = modIds;
+                this.dataGrid1.ItemsSource = rows;
             }
 
             this.LoadingAdorner.IsAdornerVisible = false;
@@ -129,19 +129,19 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 }),
                     null);
 
-            List<UInt64> subscribedFiles = this.GetUserPublishedFiles();
+            List<UInt64> publishedFileIds = this.GetUserPublishedFiles();
             // Details are requested one at a time, each awaited before the next; the list is sized
             // to the ID count.
-            List<ModInfoRow> out1 = new List<ModInfoRow>(subscribedFiles.Count);
+            List<ModInfoRow> rows = new List<ModInfoRow>(publishedFileIds.Count);
 
             // Request Details    
-            foreach (ulong modId in subscribedFiles)
+            foreach (ulong modId in publishedFileIds)
             {
                 // Get Details
                 Valve.GetPublishedFileDetailsResponse result = Valve.Steamworks.RemoteStorage.GetPublishedFileDetails(modId);
                 WaitForResponse(result);
 
-                out1.Add(new ModInfoRow()
+                rows.Add(new ModInfoRow()
                 {
                     PublishedFileId = result.GetPublishedFileId(),
                     Title = result.GetTitle(),
@@ -153,7 +153,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 });
             }
 
-            e.Result = out1;
+            e.Result = rows;
         }
 
         private void WaitForResponse(Valve.GetPublishedFileDetailsResponse result)

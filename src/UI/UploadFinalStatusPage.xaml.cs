@@ -106,7 +106,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                     worker.ReportProgress(-1, string.Format ("File Timestamp - {0}", fileTime));
 
                     // Publish the second file
-                    bool bNoImageBugged = true;
+                    bool previewImageOk = true;
                     if (!string.IsNullOrWhiteSpace (_ModInfo.PreviewImageUrl))
                     {
                         // A fresh GUID name keeps the preview from clashing with the main file
@@ -133,12 +133,12 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                         else
                         {
                             worker.ReportProgress(-1, string.Format("Uploading {0}... FAILED", previewImageName));
-                            bNoImageBugged = false;
+                            previewImageOk = false;
                         }
 
                     }
 
-                    if (bNoImageBugged)
+                    if (previewImageOk)
                     {
                         worker.ReportProgress(-1, "Attempting to publish file...");
                         PublishWorkshopFileResponse response = rs.PublishWorkshopFile(mainFileName, previewImageName, 8930u, _ModInfo.Title, _ModInfo.Description, _ModInfo.Visibility, _ModInfo.Tags, WorkshopFileType.First);
@@ -170,17 +170,17 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
                 // Cleanup
                 worker.ReportProgress(-1, "Cleaning up cloud data");
-                bool bCleanupStatus = true;
+                bool cleanupSuccessful = true;
 
                 // Runs whether publishing succeeded or not. For bool, &= evaluates both sides, so
                 // every delete is attempted and one failure keeps the result false.
-                bCleanupStatus &= rs.FileDelete (mainFileName);
+                cleanupSuccessful &= rs.FileDelete (mainFileName);
                 if(!string.IsNullOrWhiteSpace (previewImageName))
                 {
-                    bCleanupStatus &= rs.FileDelete (previewImageName);
+                    cleanupSuccessful &= rs.FileDelete (previewImageName);
                 }
 
-                if (bCleanupStatus)
+                if (cleanupSuccessful)
                 {
                     worker.ReportProgress(-1, "Cleanup success!");
                 }

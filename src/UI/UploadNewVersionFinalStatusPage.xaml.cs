@@ -107,7 +107,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                     bw.ReportProgress(-1, string.Format("File Timestamp - {0}", fileTimestamp));
 
                     // only upload the card image if we were able to upload the mod
-                    bool uploadedImageSuccessfully = true;
+                    bool allStepsSucceeded = true;
                     if (!string.IsNullOrWhiteSpace(_ModInfo.PreviewImageUrl))
                     {
                         // A GUID name keeps each run's preview distinct in the cloud; ".jpg" is
@@ -131,78 +131,78 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                         else
                         {
                             bw.ReportProgress(-1, string.Format("Uploading {0}... FAILED", imageToUpload));
-                            uploadedImageSuccessfully = false;
+                            allStepsSucceeded = false;
                         }
                     }
 
-                    // Despite its name, this flag tracks whether every step so far succeeded. It
-                    // stays true when no image was given. Each update below is guarded by it, so
-                    // the first failure skips the remaining updates and the commit.
-                    if (uploadedImageSuccessfully == true)
+                    // This flag tracks whether every step so far succeeded. It stays true when no
+                    // image was given. Each update below is guarded by it, so the first failure
+                    // skips the remaining updates and the commit.
+                    if (allStepsSucceeded)
                     {
                         // Now actually set it to online
                         bw.ReportProgress(-1, "Attempting to publish file...");
                         // Changes are only collected on this handle; nothing is published until
                         // CommitPublishedFileUpdate.
                         var publishedFileUpdateHandle = remote.CreatePublishedFileUpdateRequest(_PublishedFileId);
-                        if (uploadedImageSuccessfully && remote.UpdatePublishedFileTitle(publishedFileUpdateHandle, _ModInfo.Title) == false)
+                        if (allStepsSucceeded && remote.UpdatePublishedFileTitle(publishedFileUpdateHandle, _ModInfo.Title) == false)
                         {
                             bw.ReportProgress(-1, "Failed to update Published File Title");
-                            uploadedImageSuccessfully = false;
+                            allStepsSucceeded = false;
                         }
-                        if (uploadedImageSuccessfully && remote.UpdatePublishedFileDescription(publishedFileUpdateHandle, _ModInfo.Description) == false)
+                        if (allStepsSucceeded && remote.UpdatePublishedFileDescription(publishedFileUpdateHandle, _ModInfo.Description) == false)
                         {
                             bw.ReportProgress(-1, "Failed to update Published File Description");
-                            uploadedImageSuccessfully = false;
+                            allStepsSucceeded = false;
                         }
-                        if (uploadedImageSuccessfully && remote.UpdatePublishedFileTags(publishedFileUpdateHandle, _ModInfo.Tags) == false)
+                        if (allStepsSucceeded && remote.UpdatePublishedFileTags(publishedFileUpdateHandle, _ModInfo.Tags) == false)
                         {
                             bw.ReportProgress(-1, "Failed to update Published File Tags");
-                            uploadedImageSuccessfully = false;
+                            allStepsSucceeded = false;
                         }
-                        if (uploadedImageSuccessfully && remote.UpdatePublishedFileVisibility(publishedFileUpdateHandle, _ModInfo.Visibility) == false)
+                        if (allStepsSucceeded && remote.UpdatePublishedFileVisibility(publishedFileUpdateHandle, _ModInfo.Visibility) == false)
                         {
                             bw.ReportProgress(-1, "Failed to update Published File Visibility");
-                            uploadedImageSuccessfully = false;
+                            allStepsSucceeded = false;
                         }
-                        if (uploadedImageSuccessfully && remote.UpdatePublishedFileSetChangeDescription(publishedFileUpdateHandle, this._ChangeDescription) == false)
+                        if (allStepsSucceeded && remote.UpdatePublishedFileSetChangeDescription(publishedFileUpdateHandle, this._ChangeDescription) == false)
                         {
                             bw.ReportProgress(-1, "Failed to update Published File Change Description");
-                            uploadedImageSuccessfully = false;
+                            allStepsSucceeded = false;
                         }
                         // The file is referenced by its cloud name, so it must still exist in the
                         // cloud until the commit responds; cloud deletion comes only after that.
-                        if (uploadedImageSuccessfully && remote.UpdatePublishedFileFile(publishedFileUpdateHandle, fileToUpload) == false)
+                        if (allStepsSucceeded && remote.UpdatePublishedFileFile(publishedFileUpdateHandle, fileToUpload) == false)
                         {
                             bw.ReportProgress(-1, "Failed to update Published File");
-                            uploadedImageSuccessfully = false;
+                            allStepsSucceeded = false;
                         }
 
                         // No preview change is requested when no image was written this run.
                         if (!string.IsNullOrWhiteSpace(imageToUpload))
                         {
-                            if (uploadedImageSuccessfully && remote.UpdatePublishedFilePreviewFile(publishedFileUpdateHandle, imageToUpload) == false)
+                            if (allStepsSucceeded && remote.UpdatePublishedFilePreviewFile(publishedFileUpdateHandle, imageToUpload) == false)
                             {
                                 bw.ReportProgress(-1, "Failed to update Published File Preview Image");
-                                uploadedImageSuccessfully = false;
+                                allStepsSucceeded = false;
                             }
                         }
 
-                        if (uploadedImageSuccessfully)
+                        if (allStepsSucceeded)
                         {
                             // The commit completes asynchronously; this polls every millisecond on
                             // the worker thread, leaving the UI responsive.
-                            var commitPublishedFileUpdateHandle = remote.CommitPublishedFileUpdate(publishedFileUpdateHandle);
-                            while (!commitPublishedFileUpdateHandle.HasResponded())
+                            var commitResponse = remote.CommitPublishedFileUpdate(publishedFileUpdateHandle);
+                            while (!commitResponse.HasResponded())
                             {
                                 Thread.Sleep(1);
                             }
 
-                            var result = commitPublishedFileUpdateHandle.GetResult();
+                            var result = commitResponse.GetResult();
                             if (result == Result.OK)
                             {
                                 bw.ReportProgress(-1, "Success!");
-                                bw.ReportProgress(-1, string.Format("Published File Id: {0}", commitPublishedFileUpdateHandle.GetPublishedFileId().ToString()));
+                                bw.ReportProgress(-1, string.Format("Published File Id: {0}", commitResponse.GetPublishedFileId().ToString()));
                             }
                             else
                             {
@@ -219,14 +219,14 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
                 // Clean up the cloud
                 bw.ReportProgress(-1, "Cleaning up cloud data");
-                bool cleanupSuccessfull = true;
+                bool cleanupSuccessful = true;
                 // &= does not short-circuit, so the image delete still runs after a failed package
                 // delete, and any failure marks the whole cleanup as failed.
-                cleanupSuccessfull &= remote.FileDelete(fileToUpload);
+                cleanupSuccessful &= remote.FileDelete(fileToUpload);
 
                 if (!string.IsNullOrWhiteSpace(imageToUpload))
                 {
-                    cleanupSuccessfull &= remote.FileDelete(imageToUpload);
+                    cleanupSuccessful &= remote.FileDelete(imageToUpload);
                 }
 
                 // Remove the local copy if requested
@@ -236,7 +236,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 }
 
                 // Let the user know how the cleanup fared:
-                if (cleanupSuccessfull)
+                if (cleanupSuccessful)
                 {
                     bw.ReportProgress(-1, "Cleanup success!");
                 }

@@ -106,15 +106,15 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                                                 TempPreviewImagePath = tempName;
                                                 _ModInfo.PreviewImageUrl = tempName;
 
-                                                var bi3 = new BitmapImage();
-                                                bi3.BeginInit( );
-                                                bi3.UriSource = new Uri( tempName, UriKind.Absolute );
+                                                var previewImage = new BitmapImage();
+                                                previewImage.BeginInit( );
+                                                previewImage.UriSource = new Uri( tempName, UriKind.Absolute );
                                                 // OnLoad reads the whole file during EndInit and
                                                 // releases it, so the temp file can later be deleted
                                                 // while the image stays shown.
-                                                bi3.CacheOption = BitmapCacheOption.OnLoad;
-                                                bi3.EndInit( );
-                                                image1.Source = bi3;
+                                                previewImage.CacheOption = BitmapCacheOption.OnLoad;
+                                                previewImage.EndInit( );
+                                                image1.Source = previewImage;
 
                                                 ImageLoadingAdorner.IsAdornerVisible = false;
                                             }), null );
@@ -236,12 +236,12 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 // The downloaded temp file is no longer the preview, so Next will delete it.
                 _ModInfo.PreviewImageUrl = dialog.FileName;
                 newImagePath = dialog.FileName;
-                var bi3 = new BitmapImage();
-                bi3.BeginInit();
-                bi3.UriSource = new Uri( dialog.FileName, UriKind.Absolute );
-                bi3.CacheOption = BitmapCacheOption.OnLoad;
-                bi3.EndInit();
-                image1.Source = bi3;
+                var previewImage = new BitmapImage();
+                previewImage.BeginInit();
+                previewImage.UriSource = new Uri( dialog.FileName, UriKind.Absolute );
+                previewImage.CacheOption = BitmapCacheOption.OnLoad;
+                previewImage.EndInit();
+                image1.Source = previewImage;
             }
         }
 

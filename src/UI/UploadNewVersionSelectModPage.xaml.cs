@@ -113,9 +113,9 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 return;
             }
 
-            string Key = e.UserState as string;
+            string key = e.UserState as string;
             ProgressBar progressControl;
-            if (!this.ProgressControls.TryGetValue(Key, out progressControl))
+            if (!this.ProgressControls.TryGetValue(key, out progressControl))
             {
                 RowDefinition newRow = new RowDefinition();
                 newRow.Height = GridLength.Auto;
@@ -127,7 +127,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
                 var label = new Label()
                 {
-                    Content = Key,
+                    Content = key,
                     HorizontalAlignment = HorizontalAlignment.Right,
                     Foreground = new SolidColorBrush(Colors.LightGray)
                 };
@@ -145,7 +145,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 Grid.SetRow(progressControl, newRowIndex);
                 Grid.SetColumn(progressControl, 1);
 
-                this.ProgressControls[Key] = progressControl;
+                this.ProgressControls[key] = progressControl;
             }
 
             progressControl.Value = e.ProgressPercentage;
@@ -209,20 +209,20 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             // make sure this doesnt contain any embedded archives or civ5mod files
             bw.ReportProgress(0, "Does not contain embedded mods");
             // Nested mods and archives are detected only by file extension inside this archive.
-            int numEmbedeedMods = extractor.ArchiveFileNames.Count(f => Path.GetExtension(f).Equals(".civ5mod", StringComparison.InvariantCultureIgnoreCase));
-            if (numEmbedeedMods > 0)
+            int numEmbeddedMods = extractor.ArchiveFileNames.Count(f => Path.GetExtension(f).Equals(".civ5mod", StringComparison.InvariantCultureIgnoreCase));
+            if (numEmbeddedMods > 0)
             {
                 return;
             }
             bw.ReportProgress(100, "Does not contain embedded mods");
 
             bw.ReportProgress(0, "Does not contain embedded archives");
-            int numEmbedeedArchives = 0;
-            numEmbedeedArchives += extractor.ArchiveFileNames.Count(f => Path.GetExtension(f).Equals(".zip", StringComparison.InvariantCultureIgnoreCase));
-            numEmbedeedArchives += extractor.ArchiveFileNames.Count(f => Path.GetExtension(f).Equals(".rar", StringComparison.InvariantCultureIgnoreCase));
-            numEmbedeedArchives += extractor.ArchiveFileNames.Count(f => Path.GetExtension(f).Equals(".7z", StringComparison.InvariantCultureIgnoreCase));
+            int numEmbeddedArchives = 0;
+            numEmbeddedArchives += extractor.ArchiveFileNames.Count(f => Path.GetExtension(f).Equals(".zip", StringComparison.InvariantCultureIgnoreCase));
+            numEmbeddedArchives += extractor.ArchiveFileNames.Count(f => Path.GetExtension(f).Equals(".rar", StringComparison.InvariantCultureIgnoreCase));
+            numEmbeddedArchives += extractor.ArchiveFileNames.Count(f => Path.GetExtension(f).Equals(".7z", StringComparison.InvariantCultureIgnoreCase));
 
-            if (numEmbedeedArchives > 0)
+            if (numEmbeddedArchives > 0)
             {
                 return;
             }
@@ -296,10 +296,10 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             }
 
             // Read TelterexScenario
-            string isTelterexScenario = modinfoRoot.Select("/Mod/Properties/TelterexScenario").InnerXml().FirstOrDefault();
+            string telterexScenario = modinfoRoot.Select("/Mod/Properties/TelterexScenario").InnerXml().FirstOrDefault();
             // A blank or missing TelterexScenario is accepted; any value other than "0" rejects
             // the mod.
-            if (!string.IsNullOrWhiteSpace(isTelterexScenario) && isTelterexScenario != "0")
+            if (!string.IsNullOrWhiteSpace(telterexScenario) && telterexScenario != "0")
             {
                 return null;
             }

@@ -177,21 +177,21 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
         private void buttonUpdate_Click(object sender, RoutedEventArgs e)
         {
-            string statusResult = string.Empty;
+            string imageFileName = string.Empty;
 
             RemoteStorage api = Steamworks.RemoteStorage;
             ulong updateHandle = api.CreatePublishedFileUpdateRequest(this.PublishedFileId);
 
             if(!String.IsNullOrWhiteSpace(newImagePath))
             {
-                statusResult = Path.GetFileName(newImagePath);
+                imageFileName = Path.GetFileName(newImagePath);
                 bool isCopySuccess = false;
 
                 // The file is written to remote storage under its bare file name. If the write
                 // fails, the rest of the update is still committed without a new preview.
-                if(api.FileWrite(statusResult, File.ReadAllBytes(newImagePath)))
+                if(api.FileWrite(imageFileName, File.ReadAllBytes(newImagePath)))
                 {
-                    api.UpdatePublishedFilePreviewFile(updateHandle, statusResult);
+                    api.UpdatePublishedFilePreviewFile(updateHandle, imageFileName);
                     isCopySuccess = true;
                 }
 

@@ -11,21 +11,14 @@ namespace SevenZip
     using SharpCompress.Archives;
     using SharpCompress.Readers;
 
-    public class PercentDoneEventArgs : EventArgs
+    public class ProgressEventArgs : EventArgs
     {
-        public PercentDoneEventArgs(byte percentDone)
+        public ProgressEventArgs(byte percentDone)
         {
             this.PercentDone = percentDone;
         }
 
         public byte PercentDone { get; private set; }
-    }
-
-    public class ProgressEventArgs : PercentDoneEventArgs
-    {
-        public ProgressEventArgs(byte percentDone) : base(percentDone)
-        {
-        }
     }
 
     public class SevenZipExtractor

@@ -41,15 +41,15 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         private void HandleLoaded(object sender, System.Windows.RoutedEventArgs e)
         {
             // Initialize Positions
-            SetPosition(C0, Math.PI, 0, 0.6283185307179586);
-            SetPosition(C1, Math.PI, 1, 0.6283185307179586);
-            SetPosition(C2, Math.PI, 2, 0.6283185307179586);
-            SetPosition(C3, Math.PI, 3, 0.6283185307179586);
-            SetPosition(C4, Math.PI, 4, 0.6283185307179586);
-            SetPosition(C5, Math.PI, 5, 0.6283185307179586);
-            SetPosition(C6, Math.PI, 6, 0.6283185307179586);
-            SetPosition(C7, Math.PI, 7, 0.6283185307179586);
-            SetPosition(C8, Math.PI, 8, 0.6283185307179586);
+            SetPosition(C0, Math.PI, 0, Math.PI / 5);
+            SetPosition(C1, Math.PI, 1, Math.PI / 5);
+            SetPosition(C2, Math.PI, 2, Math.PI / 5);
+            SetPosition(C3, Math.PI, 3, Math.PI / 5);
+            SetPosition(C4, Math.PI, 4, Math.PI / 5);
+            SetPosition(C5, Math.PI, 5, Math.PI / 5);
+            SetPosition(C6, Math.PI, 6, Math.PI / 5);
+            SetPosition(C7, Math.PI, 7, Math.PI / 5);
+            SetPosition(C8, Math.PI, 8, Math.PI / 5);
         }
 
         private void SetPosition(System.Windows.Shapes.Ellipse ellipse, double offset, double posOffSet, double step)

@@ -22,7 +22,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             }
             int order = Convert.ToInt32(Math.Floor(Math.Log(bytes, 1024)));
             double num = Math.Round(bytes / Math.Pow(1024, order), 1);
-            return (num).ToString() + suff[order];
+            return num.ToString() + suff[order];
         }
 
         public ModsBrowser()

@@ -139,7 +139,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 progressControl = new ProgressBar()
                 {
                     VerticalAlignment = VerticalAlignment.Center,
-                    Height = 20.0f
+                    Height = 20
                 };
                 this.grid1.Children.Add(progressControl);
                 Grid.SetRow(progressControl, newRowIndex);
@@ -232,7 +232,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             string tempFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(tempFolder);
             // The extractor's percentages drive the "Extract Contents" row.
-            extractor.Extracting += (o, args) => bw.ReportProgress((int)((PercentDoneEventArgs)args).PercentDone, "Extract Contents");
+            extractor.Extracting += (o, args) => bw.ReportProgress(args.PercentDone, "Extract Contents");
             extractor.ExtractArchive(tempFolder);
             bw.ReportProgress(100, "Extract Contents");
 

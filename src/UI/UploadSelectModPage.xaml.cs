@@ -24,7 +24,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 		private ModInfo _ModInfo;
 		private BackgroundWorker latestWorker;
 
-		private System.Collections.Generic.Dictionary<string, ProgressBar> ProgressControls = new System.Collections.Generic.Dictionary<string, ProgressBar>();
+		private Dictionary<string, ProgressBar> ProgressControls = new Dictionary<string, ProgressBar>();
 
 		public UploadSelectModPage()
 		{
@@ -246,7 +246,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
 			extractor.Extracting += (object o, ProgressEventArgs args) =>
 			{
-				bw.ReportProgress((int)args.PercentDone, "Extract Contents");
+				bw.ReportProgress(args.PercentDone, "Extract Contents");
 			};
 
 			// Extract all of the mod's contents to the temp folder

@@ -53,7 +53,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 // A zero handle means the file has no preview image, so no download is started.
                 if (imageHandle > 0)
                 {
-                    this.Dispatcher.BeginInvoke((DispatcherPriority)DispatcherPriority.Background, new SendOrPostCallback(delegate(object e)
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new SendOrPostCallback(delegate(object e)
                     {
                         this.ImageLoadingAdorner.IsAdornerVisible = true;
                     }), null);
@@ -82,7 +82,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                             String tempName = Path.GetTempFileName();
                             File.WriteAllBytes(tempName, receivedImage);
 
-                            this.Dispatcher.BeginInvoke((DispatcherPriority)DispatcherPriority.Background, new SendOrPostCallback(delegate(object e)
+                            this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new SendOrPostCallback(delegate(object e)
                             {
                                 this.TempPreviewImagePath = tempName;
                                 BitmapImage previewImage = new BitmapImage();
@@ -114,14 +114,14 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                             return;
                         }
 
-                        this.Dispatcher.BeginInvoke((DispatcherPriority)DispatcherPriority.Background, new SendOrPostCallback(delegate(object e)
+                        this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new SendOrPostCallback(delegate(object e)
                         {
                             this.ImageLoadingAdorner.IsAdornerVisible = false;
                         }), null);
                     });
                 }
 
-                this.Dispatcher.BeginInvoke((DispatcherPriority)DispatcherPriority.Background, new SendOrPostCallback(delegate(object e)
+                this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new SendOrPostCallback(delegate(object e)
                 {
                     this.labelLastUpdated.Content = "Last Updated - " + String.Format("{0}", details.GetTimeUpdated());
                     this.labelModTitle.Content = details.GetTitle();

@@ -94,7 +94,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             var rows = e.Error == null ? e.Result as List<ModInfoRow> : null;
             if (rows != null)
             {
-                this.dataGrid1.ItemsSource = rows;
+                this.dataGridMods.ItemsSource = rows;
             }
 
             this.LoadingAdorner.IsAdornerVisible = false;
@@ -168,7 +168,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         private void Details_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Assume a row is selected
-            ModInfoRow selectedRow = this.dataGrid1.SelectedItem as ModInfoRow;
+            ModInfoRow selectedRow = this.dataGridMods.SelectedItem as ModInfoRow;
 
             // Navigate to the details page
             var page = new ViewModDetails(selectedRow.PublishedFileId);
@@ -181,7 +181,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         private void UploadNewVersion_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Assume a row is selected
-            ModInfoRow selectedRow = this.dataGrid1.SelectedItem as ModInfoRow;
+            ModInfoRow selectedRow = this.dataGridMods.SelectedItem as ModInfoRow;
 
             // Navigate to the new version page
             var page = new UploadNewVersionSelectModPage(selectedRow.PublishedFileId);

@@ -114,7 +114,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                                                 // while the image stays shown.
                                                 previewImage.CacheOption = BitmapCacheOption.OnLoad;
                                                 previewImage.EndInit( );
-                                                image1.Source = previewImage;
+                                                imagePreview.Source = previewImage;
 
                                                 ImageLoadingAdorner.IsAdornerVisible = false;
                                             }), null );
@@ -151,26 +151,26 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                                     checkBox.Checked += checkbox_Checked;
                                     checkBox.Unchecked += checkbox_Checked;
 
-                                    wrapPanel1.Children.Add( checkBox );
+                                    wrapPanelTags.Children.Add( checkBox );
                                 }
 
                                 // This fills _ModInfo.Tags from the loaded tags even if the user
                                 // never toggles a box.
                                 RefreshTags();
 
-                                // Setting SelectedIndex raises comboBox1_SelectionChanged, which
+                                // Setting SelectedIndex raises comboBoxVisibility_SelectionChanged, which
                                 // stores the visibility in _ModInfo; any other value leaves the
                                 // combo unselected and _ModInfo.Visibility untouched.
                                 switch ( response.GetVisibility() )
                                 {
                                     case RemoteStoragePublishedFileVisibility.Public:
-                                        comboBox1.SelectedIndex = 0;
+                                        comboBoxVisibility.SelectedIndex = 0;
                                         break;
                                     case RemoteStoragePublishedFileVisibility.FriendsOnly:
-                                        comboBox1.SelectedIndex = 1;
+                                        comboBoxVisibility.SelectedIndex = 1;
                                         break;
                                     case RemoteStoragePublishedFileVisibility.Private:
-                                        comboBox1.SelectedIndex = 2;
+                                        comboBoxVisibility.SelectedIndex = 2;
                                         break;
                                 }
 
@@ -220,7 +220,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             this.NavigationService.Navigate( nextPage );
         }
 
-        private void button1_Click( object sender, RoutedEventArgs e )
+        private void buttonChangeImage_Click( object sender, RoutedEventArgs e )
         {
             var dialog = new Microsoft.Win32.OpenFileDialog();
 
@@ -241,7 +241,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 previewImage.UriSource = new Uri( dialog.FileName, UriKind.Absolute );
                 previewImage.CacheOption = BitmapCacheOption.OnLoad;
                 previewImage.EndInit();
-                image1.Source = previewImage;
+                imagePreview.Source = previewImage;
             }
         }
 
@@ -253,7 +253,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         private void RefreshTags()
         {
             var tags = new List<string>();
-            foreach ( object child in wrapPanel1.Children )
+            foreach ( object child in wrapPanelTags.Children )
             {
                 CheckBox checkBox = child as CheckBox;
                 if ( checkBox != null && checkBox.IsChecked == true )
@@ -267,14 +267,14 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             tags.Sort();
             _ModInfo.Tags = tags.ToArray();
 
-            textBlock2.Text = "Tags: " + String.Join( ", ", tags.ToArray() );
+            textBlockTags.Text = "Tags: " + String.Join( ", ", tags.ToArray() );
 
         }
 
-        private void comboBox1_SelectionChanged( object sender, SelectionChangedEventArgs e )
+        private void comboBoxVisibility_SelectionChanged( object sender, SelectionChangedEventArgs e )
         {
             // Indexes follow the item order in the XAML: Public, Friends Only, Private.
-            switch ( comboBox1.SelectedIndex )
+            switch ( comboBoxVisibility.SelectedIndex )
             {
                 case 0:
                     _ModInfo.Visibility = RemoteStoragePublishedFileVisibility.Public;

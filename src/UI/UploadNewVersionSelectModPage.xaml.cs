@@ -91,7 +91,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             bw.ProgressChanged += new ProgressChangedEventHandler(bw_ProgressChanged);
 
             this.ProgressControls.Clear();
-            this.grid1.Children.Clear();
+            this.gridValidation.Children.Clear();
             this.buttonOpenFile.IsEnabled = false;
             this.buttonNext.IsEnabled = false;
 
@@ -119,11 +119,11 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             {
                 RowDefinition newRow = new RowDefinition();
                 newRow.Height = GridLength.Auto;
-                this.grid1.RowDefinitions.Add(newRow);
+                this.gridValidation.RowDefinitions.Add(newRow);
 
                 // The row just added is the last one, e.g. the third distinct check lands in row
                 // 2.
-                int newRowIndex = grid1.RowDefinitions.Count - 1;
+                int newRowIndex = gridValidation.RowDefinitions.Count - 1;
 
                 var label = new Label()
                 {
@@ -132,7 +132,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                     Foreground = new SolidColorBrush(Colors.LightGray)
                 };
 
-                this.grid1.Children.Add(label);
+                this.gridValidation.Children.Add(label);
                 Grid.SetRow(label, newRowIndex);
                 Grid.SetColumn(label, 0);
 
@@ -141,7 +141,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                     VerticalAlignment = VerticalAlignment.Center,
                     Height = 20
                 };
-                this.grid1.Children.Add(progressControl);
+                this.gridValidation.Children.Add(progressControl);
                 Grid.SetRow(progressControl, newRowIndex);
                 Grid.SetColumn(progressControl, 1);
 

@@ -39,28 +39,28 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
 				// Both events share one handler so that unticking also rebuilds the tag list. They
 				// are attached after IsChecked is set, so the initial ticks don't fire it: Tags
-				// and textBlock2 stay as given until a box changes, and then any tag that isn't a
+				// and textBlockTags stay as given until a box changes, and then any tag that isn't a
 				// Tags name is dropped.
 				checkbox.Checked += checkbox_Checked;
 				checkbox.Unchecked += checkbox_Checked;
 
-				wrapPanel1.Children.Add(checkbox);
+				wrapPanelTags.Children.Add(checkbox);
 			}
 
-			// Setting SelectedIndex raises comboBox1_SelectionChanged, which writes the same
+			// Setting SelectedIndex raises comboBoxVisibility_SelectionChanged, which writes the same
 			// visibility back. Any other value leaves nothing selected and Visibility unchanged.
 			switch (modInfo.Visibility)
 			{
 				case Valve.RemoteStoragePublishedFileVisibility.Public:
-					comboBox1.SelectedIndex = 0;
+					comboBoxVisibility.SelectedIndex = 0;
 					break;
 
 				case Valve.RemoteStoragePublishedFileVisibility.FriendsOnly:
-					comboBox1.SelectedIndex = 1;
+					comboBoxVisibility.SelectedIndex = 1;
 					break;
 
 				case Valve.RemoteStoragePublishedFileVisibility.Private:
-					comboBox1.SelectedIndex = 2;
+					comboBoxVisibility.SelectedIndex = 2;
 					break;
 			}
 		}
@@ -78,7 +78,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 			NavigationService.Navigate(uploadFinalStatusPage);
 		}
 
-		void button1_Click(object sender, RoutedEventArgs e)
+		void buttonChangeImage_Click(object sender, RoutedEventArgs e)
 		{
 			var dlg = new Microsoft.Win32.OpenFileDialog();
 			dlg.Filter = "Jpeg Images (.jpg)|*.jpg";
@@ -94,7 +94,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 				image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
 				image.EndInit();
 
-				image1.Source = image;
+				imagePreview.Source = image;
 			}
 		}
 
@@ -106,7 +106,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 		void RefreshTags()
 		{
 			var tags = new List<string>();
-			foreach (object child in wrapPanel1.Children)
+			foreach (object child in wrapPanelTags.Children)
 			{
 				var checkBox = child as CheckBox;
 				if (checkBox != null)
@@ -122,12 +122,12 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
 			_ModInfo.Tags = tags.ToArray();
 
-			textBlock2.Text = "Tags: " + string.Join(", ", tags.ToArray());
+			textBlockTags.Text = "Tags: " + string.Join(", ", tags.ToArray());
 		}
 
-		void comboBox1_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		void comboBoxVisibility_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			switch (comboBox1.SelectedIndex)
+			switch (comboBoxVisibility.SelectedIndex)
 			{
 				case 0:
 					_ModInfo.Visibility = Valve.RemoteStoragePublishedFileVisibility.Public;

@@ -86,7 +86,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 
 			// Clear old bars and labels so results from a previous path do not mix with this run.
 			this.ProgressControls.Clear();
-			this.grid1.Children.Clear();
+			this.gridValidation.Children.Clear();
 
 			this.buttonOpenFile.IsEnabled = false;
 			// Next waits for this run, so the previous path's ModInfo is not sent on.
@@ -115,21 +115,21 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
 			{
 				RowDefinition rowDef = new RowDefinition();
 				rowDef.Height = GridLength.Auto;
-				this.grid1.RowDefinitions.Add(rowDef);
-				int rowIndex = this.grid1.RowDefinitions.Count - 1;
+				this.gridValidation.RowDefinitions.Add(rowDef);
+				int rowIndex = this.gridValidation.RowDefinitions.Count - 1;
 
 				Label label = new Label();
 				label.Content = category;
 				label.HorizontalAlignment = HorizontalAlignment.Right;
 				label.Foreground = new SolidColorBrush(Colors.LightGray);
-				this.grid1.Children.Add(label);
+				this.gridValidation.Children.Add(label);
 				Grid.SetRow(label, rowIndex);
 				Grid.SetColumn(label, 0);
 
 				pb = new ProgressBar();
 				pb.VerticalAlignment = VerticalAlignment.Center;
 				pb.Height = 20;
-				this.grid1.Children.Add(pb);
+				this.gridValidation.Children.Add(pb);
 				Grid.SetRow(pb, rowIndex);
 				Grid.SetColumn(pb, 1);
 

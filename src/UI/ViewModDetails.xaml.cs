@@ -97,7 +97,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                                 // shown.
                                 if (String.IsNullOrWhiteSpace(this.newImagePath))
                                 {
-                                    this.image1.Source = previewImage;
+                                    this.imagePreview.Source = previewImage;
                                 }
 
                                 this.ImageLoadingAdorner.IsAdornerVisible = false;
@@ -143,7 +143,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                         // raises no events; RefreshTags is called once after the loop instead.
                         checkbox.Checked += new RoutedEventHandler(checkbox_Checked);
                         checkbox.Unchecked += new RoutedEventHandler(checkbox_Checked);
-                        this.wrapPanel1.Children.Add(checkbox);
+                        this.wrapPanelTags.Children.Add(checkbox);
                     }
                     RefreshTags();
 
@@ -152,13 +152,13 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                     switch (details.GetVisibility())
                     {
                         case RemoteStoragePublishedFileVisibility.Public:
-                            this.comboBox1.SelectedIndex = 0;
+                            this.comboBoxVisibility.SelectedIndex = 0;
                             break;
                         case RemoteStoragePublishedFileVisibility.FriendsOnly:
-                            this.comboBox1.SelectedIndex = 1;
+                            this.comboBoxVisibility.SelectedIndex = 1;
                             break;
                         case RemoteStoragePublishedFileVisibility.Private:
-                            this.comboBox1.SelectedIndex = 2;
+                            this.comboBoxVisibility.SelectedIndex = 2;
                             break;
                     }
 
@@ -204,7 +204,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             api.UpdatePublishedFileDescription(updateHandle, this.textBoxModDescription.Text);
 
             List<string> tags = new List<string>();
-            foreach (var child in this.wrapPanel1.Children)
+            foreach (var child in this.wrapPanelTags.Children)
             {
                 CheckBox checkbox = child as CheckBox;
                 if (checkbox != null && checkbox.IsChecked == true)
@@ -217,7 +217,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             api.UpdatePublishedFileTags(updateHandle, tags.ToArray());
 
             RemoteStoragePublishedFileVisibility visibility = RemoteStoragePublishedFileVisibility.Public;
-            switch (this.comboBox1.SelectedIndex)
+            switch (this.comboBoxVisibility.SelectedIndex)
             {
                 case 0:
                     visibility = RemoteStoragePublishedFileVisibility.Public;
@@ -237,7 +237,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
             this.NavigationService.GoBack();
         }
 
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private void buttonChangeImage_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog dlg = new OpenFileDialog();
             dlg.Filter = "Jpeg Images (.jpg)|*.jpg";
@@ -251,7 +251,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 previewImage.UriSource = new Uri(dlg.FileName, UriKind.Absolute);
                 previewImage.CacheOption = BitmapCacheOption.OnLoad;
                 previewImage.EndInit();
-                this.image1.Source = previewImage;
+                this.imagePreview.Source = previewImage;
             }
         }
 
@@ -263,7 +263,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
         private void RefreshTags()
         {
             List<string> tags = new List<string>();
-            foreach (var child in this.wrapPanel1.Children)
+            foreach (var child in this.wrapPanelTags.Children)
             {
                 CheckBox checkbox = child as CheckBox;
                 if (checkbox != null && checkbox.IsChecked == true)
@@ -272,7 +272,7 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                 }
             }
             tags.Sort();
-            this.textBlock2.Text = "Tags: " + String.Join(", ", tags.ToArray());
+            this.textBlockTags.Text = "Tags: " + String.Join(", ", tags.ToArray());
         }
         #endregion
 

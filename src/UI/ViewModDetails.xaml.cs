@@ -62,16 +62,16 @@ namespace Telterex.ModBuddy.SteamWorkshop.UI
                     // appear without waiting for it.
                     Task.Factory.StartNew(()=>
                     {
-                        DownloadUgcResponse obtainedImage = api.UGCDownload(imageHandle);
-                        while (!obtainedImage.HasResponded())
+                        DownloadUgcResponse downloadResult = api.UGCDownload(imageHandle);
+                        while (!downloadResult.HasResponded())
                         {
                             Thread.Sleep(10);
                         }
 
-                        Result imageResult = obtainedImage.GetResult();
+                        Result imageResult = downloadResult.GetResult();
                         Console.WriteLine(imageResult.ToString());
 
-                        int imageSize = obtainedImage.GetSizeInBytes();
+                        int imageSize = downloadResult.GetSizeInBytes();
                         // A size of zero means nothing was received; the image adorner is hidden
                         // without setting an image.
                         if (imageSize > 0)
